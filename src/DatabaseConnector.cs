@@ -33,7 +33,7 @@ namespace IntegrateVisionMitetoService
             return result;
         }
 
-        public DataTable FetchFromQueryWithParameters(string queryString, string param1, string param2)
+        public DataTable FetchFromQueryWithParameters(string queryString, string param1, string param2 = null)
         {
             Recordset recordset = new Recordset();
             Connection connection = new Connection();
@@ -41,14 +41,14 @@ namespace IntegrateVisionMitetoService
 
             Command command = new Command();
             command.ActiveConnection = connection;
-            // Parameters bind by position to the ? markers. param1 is the inclusive lower bound on
-            // slot_dt and param2 the inclusive upper bound, each sent as a varchar of up to 16
-            // characters.
+            // Parameters bind by position to the ? markers, each sent as a varchar of up to 16
+            // characters; param2 is bound only when it is given.
             command.Parameters.Append(command.CreateParameter("param1", DataTypeEnum.adVarChar, ParameterDirectionEnum.adParamInput, 16, param1));
-            command.Parameters.Append(command.CreateParameter("param2", DataTypeEnum.adVarChar, ParameterDirectionEnum.adParamInput, 16, param2));
-            // Joins each slot to its session and to the staff row of the session owner, keeping
-            // only slots whose count is 0.
-            command.CommandText = "SELECT * FROM [slotapp] AS sa JOIN [sessions] AS s ON sa.[session_id] = s.[entity_id] JOIN [staff] AS st ON s.[owner_id] = st.[mnemonic] WHERE sa.[slot_dt] >= ? AND sa.[slot_dt] <= ? AND sa.[count] = 0";
+            if (param2 != null)
+            {
+                command.Parameters.Append(command.CreateParameter("param2", DataTypeEnum.adVarChar, ParameterDirectionEnum.adParamInput, 16, param2));
+            }
+            command.CommandText = queryString;
 
             recordset.Open(command, Type.Missing, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
 

@@ -83,7 +83,7 @@ namespace IntegrateVisionMitetoService
                 return;
             }
 
-            _globalSettings.SetSites(Site.StringListToSiteList(settings.Sites.ToList()));
+            _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settings.Sites.ToList()));
             _globalSettings.SetPort(settings.Port);
             _globalSettings.SetDebug(settings.Debug);
 

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 
 namespace IntegrateVisionMitetoService
 {
-    class Schemas
+    namespace Schemas
     {
         public class RunningSettings : BaseRunningSettings
         {

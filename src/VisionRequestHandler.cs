@@ -11,7 +11,7 @@ using Integrate.SharedSchemas.LocalServiceApi.Demographic;
 using integrateVisionMitetoService;
 using integrateVisionMitetoService.Extensions;
 using IntegrateVisionMitetoService.Interfaces;
-using Schemas;
+using IntegrateVisionMitetoService.Schemas;
 using Convert = System.Convert;
 
 namespace IntegrateVisionMitetoService

@@ -9,6 +9,6 @@ namespace IntegrateVisionMitetoService.Interfaces
     {
         DataTable FetchFromQuery(string queryString);
 
-        DataTable FetchFromQueryWithParameters(string queryString, string param1, string param2);
+        DataTable FetchFromQueryWithParameters(string queryString, string param1, string param2 = null);
     }
 }
