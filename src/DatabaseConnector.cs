@@ -1,13 +1,12 @@
 /*
  * Runs queries against an OLE DB source through ADODB recordsets and copies each result into a
- * DataTable with OleDbDataAdapter. Every call uses the connection string kept from the
- * constructor.
+ * DataTable through the recordset's own fields. Every call uses the connection string kept from
+ * the constructor.
  */
 using ADODB;
 using IntegrateVisionMitetoService.Interfaces;
 using System;
 using System.Data;
-using System.Data.OleDb;
 
 namespace IntegrateVisionMitetoService
 {
@@ -24,11 +23,10 @@ namespace IntegrateVisionMitetoService
         {
             Recordset recordset = new Recordset();
             // The recordset opens its own connection from the stored string. The DataTable is
-            // filled before the recordset is closed, because Fill reads from the open recordset.
+            // filled before the recordset is closed, because the copy reads the open recordset.
             recordset.Open(queryString, _connDetails, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
 
-            DataTable result = new DataTable("");
-            new OleDbDataAdapter().Fill(result, recordset);
+            DataTable result = CopyToDataTable(recordset);
             recordset.Close();
             return result;
         }
@@ -52,10 +50,32 @@ namespace IntegrateVisionMitetoService
 
             recordset.Open(command, Type.Missing, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
 
-            DataTable result = new DataTable("");
-            new OleDbDataAdapter().Fill(result, recordset);
+            DataTable result = CopyToDataTable(recordset);
             recordset.Close();
             connection.Close();
+            return result;
+        }
+
+        /// <summary>
+        /// Copies every row through the recordset's fields: columns named as the fields give them,
+        /// values as they come, DBNull for null.
+        /// </summary>
+        private static DataTable CopyToDataTable(Recordset recordset)
+        {
+            DataTable result = new DataTable("");
+            foreach (Field field in recordset.Fields)
+            {
+                result.Columns.Add(field.Name, typeof(object));
+            }
+            while (!recordset.EOF)
+            {
+                DataRow row = result.Rows.Add();
+                foreach (Field field in recordset.Fields)
+                {
+                    row[field.Name] = field.Value ?? DBNull.Value;
+                }
+                recordset.MoveNext();
+            }
             return result;
         }
     }

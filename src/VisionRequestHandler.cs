@@ -38,9 +38,7 @@ namespace IntegrateVisionMitetoService
             _integrationSettings = integrationSettings;
 
             // Required for pms
-            Type type = Type.GetTypeFromCLSID(new Guid("975BFEFE-9966-11D6-9EBE-00C04F2ACB4E"));
-
-            AppointInit appointInit = (AppointInit)Activator.CreateInstance(type);
+            AppointInit appointInit = new AppointInit();
             object err = new object();
             string dbpath = @"P:\";
             string userName = this._integrationSettings.UserName;
