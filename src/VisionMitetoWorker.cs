@@ -169,7 +169,7 @@ namespace IntegrateVisionMitetoService
 
                         var bookedSlots = requestHandler
                             .GetAllAppointments(new DateTime(), new DateTime())
-                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Booked.ToString()))
+                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Booked.ToString("D")))
                             .ToList();
 
                         _log.LogMessage("VisionMitetoWorker : bookedappointments", _requestId, $"Vision returned {bookedSlots.Count()} booked appointments.");
@@ -184,7 +184,7 @@ namespace IntegrateVisionMitetoService
 
                         var arrivedSlots = requestHandler
                             .GetAllAppointments(new DateTime(), new DateTime())
-                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Arrived.ToString()))
+                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Arrived.ToString("D")))
                             .ToList();
 
                         _log.LogMessage("VisionMitetoWorker : bookedappointments", _requestId, $"Vision returned {arrivedSlots.Count()} arrived appointments.");
@@ -199,7 +199,7 @@ namespace IntegrateVisionMitetoService
 
                         var cancelledSlots = requestHandler
                             .GetAllAppointments(new DateTime(), new DateTime())
-                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Cancelled.ToString()))
+                            .Where(a => a.AppointmentStatus.Equals(AppointmentSlotStatus.Cancelled.ToString("D")))
                             .ToList();
 
                         _log.LogMessage("VisionMitetoWorker : bookedappointments", _requestId, $"Vision returned {cancelledSlots.Count()} cancelled appointments.");
