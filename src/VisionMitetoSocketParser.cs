@@ -87,7 +87,8 @@ namespace IntegrateVisionMitetoService
 
                             if (tempSemaphore == null)
                             {
-                                tempSemaphore = new SemaphoreSlim(initialCount: 1, maxCount: _postRequestTypes.Contains((string)workingReq.type)?100:1);
+                                int maxCount = _postRequestTypes.Contains((string)workingReq.type)?100:1;
+                                tempSemaphore = new SemaphoreSlim(initialCount: maxCount, maxCount: maxCount);
                                 SemaphoreManager.AddSemaphoreForResource("" + workingReq.type, tempSemaphore);
                             }
                             if (tempSemaphore.Wait(0))
