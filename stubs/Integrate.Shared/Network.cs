@@ -4,7 +4,6 @@
  * parser, and the parser's base, which builds the one reply.
  */
 using Newtonsoft.Json;
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
