@@ -31,7 +31,7 @@ namespace VisionMitetoTests
         public const string LogFile = "/var/log/mivabex/integrate/VisionMiteto.log";
         public const string Settings = "{\"port\": {port}, \"sites\": [\"north\", \"south\"], \"debug\": true}";
         private static int _lastPort = 17477;
-        private readonly long _logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        private readonly long _logStart = LogEnd;
 
         /// <summary>
         /// No settings text: no settings file. "{port}" in it stands for this run's own port.
@@ -62,15 +62,16 @@ namespace VisionMitetoTests
         /// <summary>
         /// What the log gained since this run began.
         /// </summary>
-        public string Log
+        public string Log => LogSince(_logStart);
+
+        public static long LogEnd => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+
+        public static string LogSince(long start)
         {
-            get
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                {
-                    stream.Position = _logStart;
-                    return new StreamReader(stream).ReadToEnd();
-                }
+                stream.Position = start;
+                return new StreamReader(stream).ReadToEnd();
             }
         }
 

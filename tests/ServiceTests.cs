@@ -62,7 +62,7 @@ namespace VisionMitetoTests
             RunningService.WriteSettings(RunningService.Settings, port);
             string lockFile = Path.GetTempFileName();
             File.Delete(lockFile);
-            long logStart = new FileInfo(RunningService.LogFile).Length;
+            long logStart = RunningService.LogEnd;
             Process.Start("mono-service", $"-l:{lockFile} {typeof(ProjectInstaller).Assembly.Location}").WaitForExit();
             for (int i = 0; i < 100 && !RunningService.Listens(port); i++)
             {
@@ -79,7 +79,7 @@ namespace VisionMitetoTests
             }
             Assert.False(Directory.Exists("/proc/" + pid));
             Assert.False(RunningService.Listens(port));
-            Assert.Contains("Service manually stopped", File.ReadAllText(RunningService.LogFile).Substring((int)logStart));
+            Assert.Contains("Service manually stopped", RunningService.LogSince(logStart));
         }
 
         [Fact]
