@@ -123,7 +123,7 @@ namespace IntegrateVisionMitetoService
                         if (_globalSettings.CheckIntegrationValid((string)workingIg)) {
                             SocketReturn tempReturn = new SocketReturn();
                             bigReturn.ReadReturn((string)workingReq.request_id, ref tempReturn);
-                            if (!tempResJson.Equals("")){
+                            if (!tempResJson.Equals("") && tempReturn.ReturnJson != null){
                                 tempResJson += ",";
                             }
                             tempResJson += tempReturn.ReturnJson;
@@ -137,7 +137,7 @@ namespace IntegrateVisionMitetoService
 
                 string SentJson = ReponseJsonApis(initialRequestType, responseBodies);
                 RunningLog.DebugLogMessage("VisionMitetoSocketParser", initialRequestId , "  Crafting response for:" + initialRequestType + " Sent JSON: \n" + SentJson);
-                var msg = Encoding.ASCII.GetBytes(SentJson);
+                var msg = Encoding.UTF8.GetBytes(SentJson);
                 Encoding.ASCII.GetString(msg);
                 ConnSocket.Send(msg);
                 ConnSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
@@ -145,12 +145,13 @@ namespace IntegrateVisionMitetoService
             }catch (Exception ex){
                 string SentJson = "{ \"error\":[" + SharedErrorGenny.GetError(ex) + "]}";
                 RunningLog.LogError("VisionMitetoSocketParser", "Issue with the prasing process..\n" + ex);
-                var msg = Encoding.ASCII.GetBytes(SentJson);
+                var msg = Encoding.UTF8.GetBytes(SentJson);
                 Encoding.ASCII.GetString(msg);
                 try {ConnSocket.Send(msg);
                 ConnSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 ConnSocket.Close();
-                } catch (Exception e){RunningLog.LogError("VisionMitetoSocketParser", " Socket connection collapsed, potentially affecting ongoing operations.\n" + e);}
+                } catch (Exception e){RunningLog.LogError("VisionMitetoSocketParser", " Socket connection collapsed, potentially affecting ongoing operations.\n" + e);
+                ConnSocket.Close();}
             }
         }
 

@@ -38,6 +38,7 @@ namespace IntegrateVisionMitetoService
             if (string.IsNullOrEmpty(_queryType))
             {
                 NoApiReturn();
+                _semaphore?.Release();
                 return;
             }
 
@@ -101,8 +102,8 @@ namespace IntegrateVisionMitetoService
                         {
                             if (!_globalSettings.TheEyeChecks.PatientLimiterChecker()) // Limits PAtient data-calls to max. 1 per 8 hours
                             {
-                                _globalSettings.TheEyeChecks.PatientLimiterGO();
                                 patients = requestHandler.GetAllPatients();
+                                _globalSettings.TheEyeChecks.PatientLimiterGO();
                                 _log.LogMessage("VisionMitetoWorker : getpatients", _requestId, $" Vision returned {patients.Count} patients.");
                             }
                             else
@@ -113,6 +114,7 @@ namespace IntegrateVisionMitetoService
                         catch (Exception e)
                         {
                             _log.LogError("VisionMitetoWorker : getpatients", _requestId, $" Error message: {e}");
+                            throw;
                         }
 
                         socketReturn = new SocketReturn

@@ -189,14 +189,14 @@ namespace IntegrateVisionMitetoService
                         RequestId = this._requestId,
                         IntegrationId = this._integrationSettings.TsId,
                         IntegrationPatientId = patientRow["entity_id"].ToString(),
-                        Title = VisionToCoronation.MapTitle((String)patientRow["Title"]).ToString(),
+                        Title = VisionToCoronation.MapTitle(patientRow["Title"].ToString()).ToString(),
                         FirstName = patientRow["forename1"].ToString(),
                         LastName =  patientRow["surname"].ToString(),
                         PreferredName = patientRow["soundname"].ToString(), 
                         PostCode = patientRow["postcode"].ToString(),
-                        Sex = VisionToCoronation.MapSex((String)patientRow["sex"]).ToString(),
+                        Sex = VisionToCoronation.MapSex(patientRow["sex"].ToString()).ToString(),
                         InsuranceNo = patientRow["nhs_no"]?.ToString() + ":NHS",
-                        Dob = ((DateTime)patientRow["dob"]).ToString("dd/MM/yyyy"),
+                        Dob = (patientRow["dob"] as DateTime?)?.ToString("dd/MM/yyyy"),
                         MiddleName = patientRow["forename2"]?.ToString()
                 };
                     patients.Add(newPatient);
@@ -205,6 +205,7 @@ namespace IntegrateVisionMitetoService
             catch (Exception e)
             {
                 this._runningLog.LogError("VisionRequestHandler : GetAllPatients", this._requestId,  "  Error: " + e);
+                throw;
             }
             return patients;
         }
@@ -225,15 +226,15 @@ namespace IntegrateVisionMitetoService
                     patient.RequestId = _requestId;
                     patient.IntegrationId = this._integrationSettings.TsId;
                     patient.IntegrationPatientId = patientRow["entity_id"].ToString();
-                    patient.Title = VisionToCoronation.MapTitle((String)patientRow["Title"]).ToString();
+                    patient.Title = VisionToCoronation.MapTitle(patientRow["Title"].ToString()).ToString();
                     patient.FirstName = patientRow["forename1"].ToString();
                     patient.MiddleName = patientRow["forename2"] != DBNull.Value ? patientRow["forename2"].ToString() : null;
                     patient.LastName = patientRow["surname"].ToString();
                     patient.PreferredName = patientRow["soundname"].ToString();
                     patient.PostCode = patientRow["postcode"].ToString();
-                    patient.Sex = VisionToCoronation.MapSex((String)patientRow["sex"]).ToString();
+                    patient.Sex = VisionToCoronation.MapSex(patientRow["sex"].ToString()).ToString();
                     patient.InsuranceNo = patientRow["nhs_no"]?.ToString() + ":NHS";
-                    patient.Dob = ((DateTime)patientRow["dob"]).ToString("dd/MM/yyyy");
+                    patient.Dob = (patientRow["dob"] as DateTime?)?.ToString("dd/MM/yyyy");
                 }
             }
             catch (Exception e)
@@ -255,14 +256,14 @@ namespace IntegrateVisionMitetoService
                 DataTable staffListQuery = this._databaseConnector.FetchFromQuery("SELECT s.identity, s.title, s.forename1, s.surname, s.prac_id, s.inactive FROM owners o LEFT JOIN staff s ON s.auditflag = 1 AND s.mnemonic = o.id WHERE o.auditflag = 1 AND o.active = 1 AND o.person = 1");
                 foreach (DataRow staffRow in staffListQuery.Rows)
                 {
-                    if (!Convert.ToBoolean(staffRow["inactive"]))
+                    if (staffRow["identity"] != DBNull.Value && !Convert.ToBoolean(staffRow["inactive"]))
                     {
                         var newUser = new DoctorDemographics
                         {
                             RequestId = this._requestId,
                             IntegrationId = this._integrationSettings.TsId,
                             IntegrationDoctorId = staffRow["identity"].ToString(),
-                            Title = VisionToCoronation.MapTitle((String)staffRow["title"]).ToString(),
+                            Title = VisionToCoronation.MapTitle(staffRow["title"].ToString()).ToString(),
                             FirstName = String.IsNullOrWhiteSpace(staffRow["forename1"].ToString()) ? "<NOT SET>" : (string)staffRow["forename1"],
                             LastName = String.IsNullOrWhiteSpace(staffRow["surname"].ToString()) ? "<NOT SET>" : (string)staffRow["surname"],
                             IntegrationLocationId = staffRow["prac_id"].ToString(),
@@ -296,7 +297,7 @@ namespace IntegrateVisionMitetoService
                     user.RequestId = this._requestId;
                     user.IntegrationId = this._integrationSettings.TsId;
                     user.IntegrationDoctorId = staffRow["identity"].ToString();
-                    user.Title = VisionToCoronation.MapTitle((String)staffRow["Title"]).ToString();
+                    user.Title = VisionToCoronation.MapTitle(staffRow["Title"].ToString()).ToString();
                     user.FirstName = staffRow["forename1"].ToString();
                     user.LastName = staffRow["surname"].ToString();
                     user.IntegrationLocationId = staffRow["prac_id"].ToString();
@@ -327,7 +328,7 @@ namespace IntegrateVisionMitetoService
                     user.RequestId = this._requestId;
                     user.IntegrationId = this._integrationSettings.TsId;
                     user.IntegrationDoctorId = staffRow["identity"].ToString();
-                    user.Title = VisionToCoronation.MapTitle((String)staffRow["Title"]).ToString();
+                    user.Title = VisionToCoronation.MapTitle(staffRow["Title"].ToString()).ToString();
                     user.FirstName = staffRow["forename1"].ToString();
                     user.LastName = staffRow["surname"].ToString();
                     user.IntegrationLocationId = staffRow["prac_id"].ToString();
@@ -771,17 +772,17 @@ namespace IntegrateVisionMitetoService
             DateTime arrived = default(DateTime);
             DateTime entered = default(DateTime);
 
-            if (DateTime.TryParseExact(arrivedTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out arrived) && DateTimeExtensions.IsValidDate(arrived))
+            if (DateTime.TryParseExact(outTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime finished) && DateTimeExtensions.IsValidDate(finished))
             {
-                return Enums.AppointmentSlotStatus.Waiting;
+                return Enums.AppointmentSlotStatus.Finished;
             }
             else if (DateTime.TryParseExact(inTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out entered) && DateTimeExtensions.IsValidDate(entered))
             {
                 return Enums.AppointmentSlotStatus.UnderWay;
             }
-            else if (DateTime.TryParseExact(outTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime finished) && DateTimeExtensions.IsValidDate(finished))
+            else if (DateTime.TryParseExact(arrivedTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out arrived) && DateTimeExtensions.IsValidDate(arrived))
             {
-                return Enums.AppointmentSlotStatus.Finished;
+                return Enums.AppointmentSlotStatus.Waiting;
             }
             else
             {

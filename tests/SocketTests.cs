@@ -24,6 +24,8 @@ namespace VisionMitetoTests
                 Assert.Equal("sentin", (string)reply["type"]);
                 Assert.Equal(new[] { "a", "b" }, reply["response"].Select(answer => (string)answer["integration_id"]).OrderBy(id => id));
                 Assert.All(reply["response"], answer => Assert.Equal("deprecated", (string)answer["error"]));
+                Assert.DoesNotContain(",]", service.Send("{\"integrations\": [{\"_id\": \"a\"}, {\"_id\": \"b\"}], " +
+                    "\"request\": [{\"request_id\": \"r2\", \"type\": \"appointmenttypes\", \"integration_id\": [\"a\", \"b\"]}]}"));
             }
         }
 
@@ -34,6 +36,8 @@ namespace VisionMitetoTests
             {
                 Assert.Equal("deprecated", (string)service.Ask("addpatient")["error"]);
                 Assert.Equal("no such API", (string)service.Ask("nosuchtype")["error"]);
+                Assert.Equal("no such API", (string)service.Ask("")["error"]);
+                Assert.Equal("no such API", (string)service.Ask("")["error"]);
             }
         }
 
