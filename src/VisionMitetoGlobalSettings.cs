@@ -32,19 +32,25 @@ namespace IntegrateVisionMitetoService
         //   NewIntegrationSetting
         public void NewIntegrationSetting(IntegrationSettings newIntegrationSettings)
         {
-            _settings.Settings.Add(newIntegrationSettings);
+            lock (_settings.Settings)
+            {
+                _settings.Settings.Add(newIntegrationSettings);
+            }
         }
 
         //   GetIntegrationSetting
         public void GetIntegrationSetting(string tsID, out IntegrationSettings outIntegrationSettings)
         {
             outIntegrationSettings = new IntegrationSettings();
-            foreach (var intSettings in _settings.Settings)
+            lock (_settings.Settings)
             {
-                if (intSettings.TsId.Equals(tsID))
+                foreach (var intSettings in _settings.Settings)
                 {
-                    outIntegrationSettings = intSettings;
-                    break;
+                    if (intSettings.TsId.Equals(tsID))
+                    {
+                        outIntegrationSettings = intSettings;
+                        break;
+                    }
                 }
             }
         }
@@ -58,11 +64,14 @@ namespace IntegrateVisionMitetoService
         //   CheckIntegrationValid
         public bool CheckIntegrationValid(string tsID)
         {
-            foreach (var intSettings in _settings.Settings)
+            lock (_settings.Settings)
             {
-                if (intSettings.TsId.Equals(tsID))
+                foreach (var intSettings in _settings.Settings)
                 {
-                    return true;
+                    if (intSettings.TsId.Equals(tsID))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -78,18 +87,21 @@ namespace IntegrateVisionMitetoService
         public void UpdateIntegrationSetting(string tsid, IntegrationSettings integrationSettings, out bool result)
         {
             result = false;
-            foreach (var intSettings in _settings.Settings)
+            lock (_settings.Settings)
             {
-                if (intSettings.TsId.Equals(tsid))
+                foreach (var intSettings in _settings.Settings)
                 {
-                    intSettings.CId = integrationSettings.CId;
-                    intSettings.TsId = integrationSettings.TsId;
-                    intSettings.Type = integrationSettings.Type;
-                    intSettings.DataSource = integrationSettings.DataSource;
-                    intSettings.UserName = integrationSettings.UserName;
-                    intSettings.Password = integrationSettings.Password;
-                    result = true;
-                    break;
+                    if (intSettings.TsId.Equals(tsid))
+                    {
+                        intSettings.CId = integrationSettings.CId;
+                        intSettings.TsId = integrationSettings.TsId;
+                        intSettings.Type = integrationSettings.Type;
+                        intSettings.DataSource = integrationSettings.DataSource;
+                        intSettings.UserName = integrationSettings.UserName;
+                        intSettings.Password = integrationSettings.Password;
+                        result = true;
+                        break;
+                    }
                 }
             }
         }
