@@ -69,7 +69,7 @@ namespace IntegrateVisionMitetoService
             {
                 settingsWorker.GeneratePmsServiceSettings(settingsFile, MivabexServices.VisionMiteto, Constants.PortNumber, false, ["default"], false);
                 _log.LogError("IntegrateVisionMitetoService : OnStart", $"Settings file missing. A blank template has been created at {settingsFile}");
-                OnStop();
+                Stop();
                 return;
             }
 
@@ -79,7 +79,7 @@ namespace IntegrateVisionMitetoService
             if (settings is null || settings.Port < 1 || settings.Sites.Length == 0)
             {
                 _log.LogError("IntegrateVisionMitetoService : OnStart", $"Settings file at {settingsFile} is missing required settings please update");
-                OnStop();
+                Stop();
                 return;
             }
 
