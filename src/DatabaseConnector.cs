@@ -25,10 +25,14 @@ namespace IntegrateVisionMitetoService
             // The recordset opens its own connection from the stored string. The DataTable is
             // filled before the recordset is closed, because the copy reads the open recordset.
             recordset.Open(queryString, _connDetails, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
-
-            DataTable result = CopyToDataTable(recordset);
-            recordset.Close();
-            return result;
+            try
+            {
+                return CopyToDataTable(recordset);
+            }
+            finally
+            {
+                recordset.Close();
+            }
         }
 
         public DataTable FetchFromQueryWithParameters(string queryString, string param1, string param2 = null)
@@ -48,12 +52,19 @@ namespace IntegrateVisionMitetoService
             }
             command.CommandText = queryString;
 
-            recordset.Open(command, Type.Missing, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
+            try
+            {
+                recordset.Open(command, Type.Missing, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
 
-            DataTable result = CopyToDataTable(recordset);
-            recordset.Close();
-            connection.Close();
-            return result;
+                DataTable result = CopyToDataTable(recordset);
+                recordset.Close();
+                return result;
+            }
+            finally
+            {
+                // Closing the connection also closes a recordset still open on it.
+                connection.Close();
+            }
         }
 
         /// <summary>
