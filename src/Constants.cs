@@ -9,7 +9,7 @@ using Integrate.SharedSchemas;
 using System.Collections.Generic;
 using System.ServiceProcess;
 
-namespace integrateVisionMitetoService
+namespace IntegrateVisionMitetoService
 {
     static class VisionToCoronation
     {
@@ -50,10 +50,7 @@ namespace integrateVisionMitetoService
             return 3; // indeterminate
         }
     }
-}
 
-namespace IntegrateVisionMitetoService
-{
     public class Constants
     {
         public const int PortNumber = 7477;

@@ -2,7 +2,7 @@
  * Adds a date check that accepts only dates strictly later than the fixed lower bound.
  */
 using System;
-namespace integrateVisionMitetoService.Extensions
+namespace IntegrateVisionMitetoService.Extensions
 {
     public static class DateTimeExtensions
     {
