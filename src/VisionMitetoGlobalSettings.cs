@@ -15,7 +15,7 @@ namespace IntegrateVisionMitetoService
 
         public VisionMitetoGlobalSettings()
         {
-            IntegrationName = "VISION-LA";
+            IntegrationName = Constants.IntegrationName;
             Sites = new List<Integrate.SharedSchemas.Site>();
             TheEyeChecks = null;
 
@@ -25,7 +25,7 @@ namespace IntegrateVisionMitetoService
             {
                 Sites = Sites,
                 Settings = _integrationSettings,
-                Port = 7477,
+                Port = Constants.PortNumber,
             };
         }
 

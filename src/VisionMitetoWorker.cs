@@ -46,7 +46,7 @@ namespace IntegrateVisionMitetoService
 
             try
             {
-                var dataSource = $"Provider=VisOLEDB;User ID=\"{integrationSetting.UserName}\"; Password=\"{integrationSetting.Password}\"; Data Source=\"P:\\\"; Location='1'; Extended Properties=\"REMAP=P@;\";";
+                var dataSource = string.Format(Constants.ConnectionStringTemplate, integrationSetting.UserName, integrationSetting.Password);
 
                 var requestHandler =new VisionRequestHandler(request.RequestId, integrationSetting, new DatabaseConnector(dataSource), _log);
 

@@ -195,7 +195,7 @@ namespace IntegrateVisionMitetoService
                         PostCode = patientRow["postcode"].ToString(),
                         Sex = VisionToCoronation.MapSex(patientRow["sex"].ToString()).ToString(),
                         InsuranceNo = patientRow["nhs_no"]?.ToString() + ":NHS",
-                        Dob = (patientRow["dob"] as DateTime?)?.ToString("dd/MM/yyyy"),
+                        Dob = (patientRow["dob"] as DateTime?)?.ToString(Constants.DateFormat),
                         MiddleName = patientRow["forename2"]?.ToString()
                 };
                     patients.Add(newPatient);
@@ -233,7 +233,7 @@ namespace IntegrateVisionMitetoService
                     patient.PostCode = patientRow["postcode"].ToString();
                     patient.Sex = VisionToCoronation.MapSex(patientRow["sex"].ToString()).ToString();
                     patient.InsuranceNo = patientRow["nhs_no"]?.ToString() + ":NHS";
-                    patient.Dob = (patientRow["dob"] as DateTime?)?.ToString("dd/MM/yyyy");
+                    patient.Dob = (patientRow["dob"] as DateTime?)?.ToString(Constants.DateFormat);
                 }
             }
             catch (Exception e)
@@ -426,12 +426,12 @@ namespace IntegrateVisionMitetoService
                 var locations = this.GetLocations();
                 foreach (var loc in locations)
                 {
-                    var sqlMinDate = DateTime.Now.ToString(@"dd/MM/yyyy HH:mm");
+                    var sqlMinDate = DateTime.Now.ToString(Constants.ShortDateTimeFormat);
 
                     var datePlus30Days = DateTime.Now;
                     datePlus30Days = datePlus30Days.AddDays(30);
 
-                    var sqlMaxDate = datePlus30Days.ToString(@"dd/MM/yyyy HH:mm");
+                    var sqlMaxDate = datePlus30Days.ToString(Constants.ShortDateTimeFormat);
                     DataTable getFreeAppointmentsQuery =
                         this._databaseConnector.FetchFromQueryWithParameters(
                             $"SELECT * FROM [slotapp] AS sa " +
@@ -443,7 +443,7 @@ namespace IntegrateVisionMitetoService
                     {
                         var duration = Int32.Parse(appointmentRow["duration"].ToString());
 
-                        var startDate = DateTime.ParseExact(appointmentRow["slot_dt"].ToString(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        var startDate = DateTime.ParseExact(appointmentRow["slot_dt"].ToString(), Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture);
                         var endDate = startDate.AddMinutes(duration);
 
                         var appointment = new AppointmentSlot
@@ -451,8 +451,8 @@ namespace IntegrateVisionMitetoService
 
                             RequestId = this._requestId,
                             IntegrationId = this._integrationSettings.TsId,
-                            StartDate = startDate.ToString("yyyy-MM-ddTHH:mm:ss"),
-                            EndDate = endDate.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            StartDate = startDate.ToString(Constants.ISO8601DateTimeFormat),
+                            EndDate = endDate.ToString(Constants.ISO8601DateTimeFormat),
                             SlotLength = (duration * 60).ToString(),
                             IntegrationLocationId = loc.IntegrationLocationId,
                             IntegrationDoctorId = appointmentRow["identity2"].ToString(),
@@ -495,11 +495,11 @@ namespace IntegrateVisionMitetoService
                     if (apt.IntegrationAppointmentId.Equals(aptId.ToString()))
                     {
                         var slotSearch = this._appcomAppointmentServer.SlotSearch;
-                        var searchDateStart = DateTime.ParseExact(apt.StartDate, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                        var searchDateStart = DateTime.ParseExact(apt.StartDate, Constants.ISO8601DateTimeFormat, CultureInfo.InvariantCulture);
                         slotSearch.StartDate = searchDateStart;
                         object searchDateStartOut = searchDateStart;
                         slotSearch.set_StartTime(ref searchDateStartOut);
-                        var searchDateEnd = DateTime.ParseExact(apt.EndDate, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                        var searchDateEnd = DateTime.ParseExact(apt.EndDate, Constants.ISO8601DateTimeFormat, CultureInfo.InvariantCulture);
                         slotSearch.EndDate = searchDateEnd;
                         object searchDateEndOut = searchDateEnd;
                         slotSearch.set_EndTime(ref searchDateEndOut);
@@ -556,10 +556,10 @@ namespace IntegrateVisionMitetoService
             {
                 string patientId = requestJson.integration_patient_id;
                 DateTime startDate =
-                    DateTime.ParseExact((string)requestJson.start_date,"dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime.ParseExact((string)requestJson.start_date, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture);
 
                 DateTime endDate =
-                    DateTime.ParseExact((string)requestJson.end_date,"dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime.ParseExact((string)requestJson.end_date, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture);
 
 
                 var slotSearch = this._appcomAppointmentServer.SlotSearch;
@@ -630,7 +630,7 @@ namespace IntegrateVisionMitetoService
             {
                 for (var i = 1; i <= res.Count; i++) {
                     // Make sure we respect the look back window
-                    DateTime date = DateTime.ParseExact(res[i].DateTime.ToString(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime date = DateTime.ParseExact(res[i].DateTime.ToString(), Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture);
                     var endDate = date.AddMinutes(res[i].ExpectedDuration);
 
                     if (date.Date != DateTime.Now.Date && date.Date != DateTime.Now.Date.AddDays(1))
@@ -644,8 +644,8 @@ namespace IntegrateVisionMitetoService
                         {
                             RequestId = this._requestId,
                             IntegrationId = this._integrationSettings.TsId,
-                            StartDate = date.ToString("yyyy-MM-ddTHH:mm:ss"),
-                            EndDate = endDate.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            StartDate = date.ToString(Constants.ISO8601DateTimeFormat),
+                            EndDate = endDate.ToString(Constants.ISO8601DateTimeFormat),
                             SlotLength = res[i].ExpectedDuration.ToString()
 
                         };
@@ -704,7 +704,7 @@ namespace IntegrateVisionMitetoService
             {
                 for (var i = 1; i <= res.Count; i++) {
                     // Make sure we respect the look back window
-                    DateTime date = DateTime.ParseExact(res[i].DateTime.ToString(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime date = DateTime.ParseExact(res[i].DateTime.ToString(), Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture);
                     var endDate = date.AddMinutes(res[i].ExpectedDuration);
 
                     if (date.Date != DateTime.Now.Date && date.Date != DateTime.Now.Date.AddDays(1))
@@ -719,8 +719,8 @@ namespace IntegrateVisionMitetoService
                         {
                             RequestId = this._requestId,
                             IntegrationId = this._integrationSettings.TsId,
-                            StartDate = date.ToString("yyyy-MM-ddTHH:mm:ss"),
-                            EndDate = endDate.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            StartDate = date.ToString(Constants.ISO8601DateTimeFormat),
+                            EndDate = endDate.ToString(Constants.ISO8601DateTimeFormat),
                             SlotLength = res[i].ExpectedDuration.ToString()
 
                         };
@@ -771,15 +771,15 @@ namespace IntegrateVisionMitetoService
             DateTime arrived = default(DateTime);
             DateTime entered = default(DateTime);
 
-            if (DateTime.TryParseExact(outTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime finished) && DateTimeExtensions.IsValidDate(finished))
+            if (DateTime.TryParseExact(outTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime finished) && DateTimeExtensions.IsValidDate(finished))
             {
                 return Enums.AppointmentSlotStatus.Finished;
             }
-            else if (DateTime.TryParseExact(inTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out entered) && DateTimeExtensions.IsValidDate(entered))
+            else if (DateTime.TryParseExact(inTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out entered) && DateTimeExtensions.IsValidDate(entered))
             {
                 return Enums.AppointmentSlotStatus.UnderWay;
             }
-            else if (DateTime.TryParseExact(arrivedTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out arrived) && DateTimeExtensions.IsValidDate(arrived))
+            else if (DateTime.TryParseExact(arrivedTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out arrived) && DateTimeExtensions.IsValidDate(arrived))
             {
                 return Enums.AppointmentSlotStatus.Waiting;
             }
