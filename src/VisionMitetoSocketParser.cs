@@ -36,13 +36,12 @@ namespace IntegrateVisionMitetoService
 
                 foreach (var workingAccount in jdeserial.integrations)
                 {
-                    IntegrationSettings exoid = new IntegrationSettings();
-                    _globalSettings.GetIntegrationSetting((string)workingAccount._id, out exoid);
+                    _globalSettings.GetIntegrationSetting((string)workingAccount._id, out IntegrationSettings existingIgSet);
                     SharedErrorGenny.AddIntegrationSet((string)JsonConvert.SerializeObject(workingAccount));
-                    if (exoid.CId !=null)
+                    if (existingIgSet.CId !=null)
                     {
                         IntegrationSettings updatedIgSet = new IntegrationSettings();
-                        updatedIgSet.CId = exoid.CId;
+                        updatedIgSet.CId = existingIgSet.CId;
                         updatedIgSet.TsId = workingAccount._id;
                         updatedIgSet.Type = workingAccount.type;
                         updatedIgSet.DataSource = workingAccount.datasource;
@@ -53,7 +52,7 @@ namespace IntegrateVisionMitetoService
                     }else {
                         IntegrationSettings newIgSet = new IntegrationSettings();
 
-                        newIgSet.CId = (_globalSettings.CountIntegrationSetting()).ToString() ?? "";
+                        newIgSet.CId = _globalSettings.CountIntegrationSetting().ToString();
                         newIgSet.TsId = workingAccount._id;
                         newIgSet.Type = workingAccount.type;
                         newIgSet.DataSource = workingAccount.datasource;
@@ -93,7 +92,7 @@ namespace IntegrateVisionMitetoService
                             }
                             if (tempSemaphore.Wait(0))
                             {
-                                RunningLog.LogMessage(string.Format("Semaphore acquired for request '{0}'.", (object)workingReq.type));
+                                RunningLog.LogMessage(string.Format("Semaphore acquired for request '{0}'.", workingReq.type));
                                 RunningLog.LogMessage("Start", (string)workingReq.request_id, (string)workingIg, "  Starting request type: " + workingReq.type);
 
                                 VisionMitetoWorker newWorkerObj = new VisionMitetoWorker("" + workingReq.request_id, "" + workingIg, "" + workingReq.type, bigReturn, RunningLog, _globalSettings, tempSemaphore);
@@ -104,7 +103,7 @@ namespace IntegrateVisionMitetoService
                             }
                             else
                             {
-                                RunningLog.LogMessage(string.Format("Semaphore not acquired for request '{0}'. Another thread is processing. Skipping new thread.", (object)workingReq.type));
+                                RunningLog.LogMessage(string.Format("Semaphore not acquired for request '{0}'. Another thread is processing. Skipping new thread.", workingReq.type));
                             }
                         }
                         
@@ -135,18 +134,16 @@ namespace IntegrateVisionMitetoService
                     initialRequestId = "" + workingReq.request_id;
                 }
 
-                string SentJson = ReponseJsonApis(initialRequestType, responseBodies);
-                RunningLog.DebugLogMessage("VisionMitetoSocketParser", initialRequestId , "  Crafting response for:" + initialRequestType + " Sent JSON: \n" + SentJson);
-                var msg = Encoding.UTF8.GetBytes(SentJson);
-                Encoding.ASCII.GetString(msg);
+                string sentJson = ReponseJsonApis(initialRequestType, responseBodies);
+                RunningLog.DebugLogMessage("VisionMitetoSocketParser", initialRequestId , "  Crafting response for:" + initialRequestType + " Sent JSON: \n" + sentJson);
+                var msg = Encoding.UTF8.GetBytes(sentJson);
                 ConnSocket.Send(msg);
                 ConnSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 ConnSocket.Close();
             }catch (Exception ex){
-                string SentJson = "{ \"error\":[" + SharedErrorGenny.GetError(ex) + "]}";
+                string sentJson = "{ \"error\":[" + SharedErrorGenny.GetError(ex) + "]}";
                 RunningLog.LogError("VisionMitetoSocketParser", "Issue with the prasing process..\n" + ex);
-                var msg = Encoding.UTF8.GetBytes(SentJson);
-                Encoding.ASCII.GetString(msg);
+                var msg = Encoding.UTF8.GetBytes(sentJson);
                 try {ConnSocket.Send(msg);
                 ConnSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 ConnSocket.Close();

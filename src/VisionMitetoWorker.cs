@@ -50,14 +50,10 @@ namespace IntegrateVisionMitetoService
 
                 var requestHandler =new VisionRequestHandler(request.RequestId, integrationSetting, new DatabaseConnector(dataSource), _log);
 
-                var json = new Query();
-                _returns.ReadRequest(_requestId, ref json);
-
                 switch (_queryType)
                 {
                     case "doctors":
-                        var doctors = new List<DoctorDemographics>();
-                        doctors = requestHandler.GetAllUsers();
+                        var doctors = requestHandler.GetAllUsers();
 
                         _log.LogMessage("VisionMitetoWorker : doctors", _requestId, $"Vision returned {doctors.Count()} doctors.");
                         socketReturn = new SocketReturn
@@ -128,8 +124,7 @@ namespace IntegrateVisionMitetoService
 
                         var getPatientRequest = JsonConvert.DeserializeObject<RequestDemographicsUpdate>(requestSerialized);
 
-                        var requestPatient = new PatientDemographics();
-                        requestPatient = requestHandler.GetPatientById(Convert.ToInt32(getPatientRequest.PatientId));
+                        var requestPatient = requestHandler.GetPatientById(Convert.ToInt32(getPatientRequest.PatientId));
 
                         socketReturn = new SocketReturn
                         {

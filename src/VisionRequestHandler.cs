@@ -766,20 +766,17 @@ namespace IntegrateVisionMitetoService
         /// <param name="inTime">Time the patient was marked as eneterd</param>
         /// <param name="outTime">Time the patient was marked as finished</param>
         /// <returns>AppointmentSlotStatus</returns>
-        static Enums.AppointmentSlotStatus GetAppointmentStatus(dynamic arrivedTime, dynamic inTime, string outTime)
+        static Enums.AppointmentSlotStatus GetAppointmentStatus(string arrivedTime, string inTime, string outTime)
         {
-            DateTime arrived = default(DateTime);
-            DateTime entered = default(DateTime);
-
             if (DateTime.TryParseExact(outTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime finished) && DateTimeExtensions.IsValidDate(finished))
             {
                 return Enums.AppointmentSlotStatus.Finished;
             }
-            else if (DateTime.TryParseExact(inTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out entered) && DateTimeExtensions.IsValidDate(entered))
+            else if (DateTime.TryParseExact(inTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime entered) && DateTimeExtensions.IsValidDate(entered))
             {
                 return Enums.AppointmentSlotStatus.UnderWay;
             }
-            else if (DateTime.TryParseExact(arrivedTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out arrived) && DateTimeExtensions.IsValidDate(arrived))
+            else if (DateTime.TryParseExact(arrivedTime, Constants.StandardDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime arrived) && DateTimeExtensions.IsValidDate(arrived))
             {
                 return Enums.AppointmentSlotStatus.Waiting;
             }
