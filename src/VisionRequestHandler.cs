@@ -80,9 +80,9 @@ namespace IntegrateVisionMitetoService
             var locations = new List<Location>();
             try
             {
-                DataTable gpStagesListQuery = this._databaseConnector.FetchFromQuery("SELECT * FROM [practice] WHERE [auditflag] = 1");
+                DataTable practiceListQuery = this._databaseConnector.FetchFromQuery("SELECT * FROM [practice] WHERE [auditflag] = 1");
 
-                foreach (DataRow locationRow in gpStagesListQuery.Rows)
+                foreach (DataRow locationRow in practiceListQuery.Rows)
                 {
                     var newLocation = new Location
                     {
@@ -102,9 +102,9 @@ namespace IntegrateVisionMitetoService
 
                 if (sessionLocations.Count > 0)
                 {
-                    foreach (Location sensionLocation in sessionLocations)
+                    foreach (Location sessionLocation in sessionLocations)
                     {
-                        locations.Add(sensionLocation);
+                        locations.Add(sessionLocation);
                     }
                 }
             }
