@@ -36,16 +36,9 @@ namespace Integrate.SharedFunctions
         /// </summary>
         public string ReadRequest(string requestId)
         {
-            Query query = null;
-            ReadRequest(requestId, ref query);
-            return query?.Request;
-        }
-
-        public void ReadRequest(string requestId, ref Query query)
-        {
             lock (_lock)
             {
-                query = _requests.FirstOrDefault(request => request.RequestId == requestId) ?? query;
+                return _requests.FirstOrDefault(request => request.RequestId == requestId)?.Request;
             }
         }
 
